@@ -1,0 +1,26 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace SolveVex
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            // Run blocks until the host stops, which under the Service Control Manager means a
+            // service stop.
+            CreateHostBuilder(args).Build().Run();
+        }
+
+        public static IHostBuilder CreateHostBuilder(string[] args) =>
+            Host.CreateDefaultBuilder(args)
+                .UseWindowsService() // configure the app to run as a Windows service
+                .ConfigureServices((hostContext, services) =>
+                {
+                    // Only SolmeRo is registered; Worker is not added here, so its loop does not
+                    // run unless it is registered somewhere else.
+                    services.AddHostedService<SolmeRo>(); // register SolmeRo as a hosted service
+                });
+    }
+}
