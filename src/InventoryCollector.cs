@@ -79,8 +79,8 @@ namespace SolveVex
             { "hostname", ExecuteCommand("hostname") },
             { "os_info", osInfo },
             { "bios", ParseBiosData(ExecuteCommand("wmic bios get serialnumber")) },
-            { "cpu", ParseCpuData(ExecuteCommand("wmic cpu get Name, Manufacturer, MaxClockSpeed")) },
-            { "memory", ParseMemoryData(ExecuteCommand("wmic memorychip get Capacity, Manufacturer, PartNumber, SerialNumber")) },
+            { "cpu", ParseCpuData(ExecuteCommand("wmic cpu get Name,Manufacturer,MaxClockSpeed")) },
+            { "memory", ParseMemoryData(ExecuteCommand("wmic memorychip get Capacity,Manufacturer,PartNumber,SerialNumber")) },
             { "disks", CollectDiskData() },
             { "network_adapters", ParseNetworkAdapterData() },
             { "usb_devices", ParseUsbData() },
@@ -202,9 +202,9 @@ namespace SolveVex
 
             try
             {
-                // Only the listed properties are loaded, so a field missing from the SELECT would
-                // come back null and take the default.
-                string query = "SELECT Name, Description, DriverName, Shared, ShareName, ServerName, PortName, Location, Network FROM Win32_Printer";
+                // Only the listed properties are loaded: reading one missing from the SELECT throws
+                // "Not found", while a listed one without a value comes back null and takes the default.
+                string query = "SELECT Name, Description, DriverName, Shared, ShareName, ServerName, PortName, Location, Network, Capabilities FROM Win32_Printer";
 
                 using (var searcher = new ManagementObjectSearcher(query))
                 {
@@ -242,8 +242,7 @@ namespace SolveVex
         // fetch printer resources from the Capabilities array
         private static string GetPrinterResources(ManagementObject printer)
         {
-            // Capabilities is not in the SELECT list, so its value depends on what the provider
-            // returns for an unselected property; when it is null the result is an empty string.
+            // Capabilities is in the SELECT list; when it is null the result is an empty string.
             var resources = new List<string>();
 
             // Capabilities (device)
@@ -296,7 +295,7 @@ namespace SolveVex
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 // POST request to the API endpoint
-                var response = await client.PostAsync("https://inventory.example/api/v1/inventory/insert", content);
+                var response = await client.PostAsync(Environment.GetEnvironmentVariable("INVENTORY_API_URL") ?? "https://inventory.example/api/v1/inventory/insert", content);
 
                 // log the response
                 string responseString = await response.Content.ReadAsStringAsync();
@@ -339,15 +338,14 @@ namespace SolveVex
             var cpuLines = rawData.Split("\n", StringSplitOptions.RemoveEmptyEntries).Skip(1);
             // wmic pads columns with spaces, so a run of two spaces serves as the separator; a
             // value containing a double space would split wrongly. Columns come out in
-            // alphabetical order (Manufacturer, MaxClockSpeed, Name), not the requested order, so
-            // these labels do not line up with the values.
+            // alphabetical order (Manufacturer, MaxClockSpeed, Name), not the requested order.
             var parts = cpuLines.FirstOrDefault()?.Split(new[] { "  " }, StringSplitOptions.RemoveEmptyEntries);
 
             return new
             {
-                Name = parts?.Length > 0 ? parts[0]?.Trim() : null,
-                Manufacturer = parts?.Length > 1 ? parts[1]?.Trim() : null,
-                MaxClockSpeed = parts?.Length > 2 ? parts[2]?.Trim() : null
+                Name = parts?.Length > 2 ? parts[2]?.Trim() : null,
+                Manufacturer = parts?.Length > 0 ? parts[0]?.Trim() : null,
+                MaxClockSpeed = parts?.Length > 1 ? parts[1]?.Trim() : null
             };
         }
 
@@ -359,14 +357,14 @@ namespace SolveVex
             var memoryLines = rawData.Split("\n", StringSplitOptions.RemoveEmptyEntries).Skip(1);
             return memoryLines.Select(line =>
             {
-                // Column order is set by wmic, not by the names assigned below, so each label
-                // reflects position only.
+                // wmic prints the columns in alphabetical order: Capacity, Manufacturer,
+                // PartNumber, SerialNumber.
                 var parts = line.Split(new[] { "  " }, StringSplitOptions.RemoveEmptyEntries);
                 return new
                 {
-                    PartNumber = parts[0]?.Trim(),
-                    Capacity = parts.Length > 1 ? parts[1]?.Trim() : "Unknown",
-                    Manufacturer = parts.Length > 2 ? parts[2]?.Trim() : "Unknown",
+                    PartNumber = parts.Length > 2 ? parts[2]?.Trim() : "Unknown",
+                    Capacity = parts[0]?.Trim(),
+                    Manufacturer = parts.Length > 1 ? parts[1]?.Trim() : "Unknown",
                     SerialNumber = parts.Length > 3 ? parts[3]?.Trim() : "Unknown"
                 };
             });

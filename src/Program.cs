@@ -18,9 +18,9 @@ namespace SolveVex
                 .UseWindowsService() // configure the app to run as a Windows service
                 .ConfigureServices((hostContext, services) =>
                 {
-                    // Only SolmeRo is registered; Worker is not added here, so its loop does not
-                    // run unless it is registered somewhere else.
+                    // SolmeRo sends the inventory once; Worker logs its heartbeat while the host runs.
                     services.AddHostedService<SolmeRo>(); // register SolmeRo as a hosted service
+                    services.AddHostedService<Worker>();
                 });
     }
 }
