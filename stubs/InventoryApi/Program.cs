@@ -26,8 +26,9 @@ app.MapPost("/api/v1/inventory/insert", async (HttpRequest request, ILogger<Prog
         return Results.BadRequest("The body is not a JSON object with a hostname.");
 
     var name = $"{hostname}-{Interlocked.Increment(ref sequence)}.json";
-    await File.WriteAllTextAsync(Path.Combine(folder, name), body);
-    logger.LogInformation("Inventory stored in {file}", Path.Combine(folder, name));
+    var file = Path.Combine(folder, name);
+    await File.WriteAllTextAsync(file, body);
+    logger.LogInformation("Inventory stored in {file}", file);
     return Results.Text(name);
 });
 
