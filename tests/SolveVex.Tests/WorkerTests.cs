@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Testing;
 using Xunit;
 
@@ -6,16 +8,23 @@ namespace SolveVex.Tests
     public class WorkerTests
     {
         [Fact]
-        public async Task Worker_logs_its_heartbeat_while_it_runs()
+        public async Task Worker_logs_its_heartbeat_while_the_service_runs()
         {
-            var logger = new FakeLogger<Worker>();
-            using var worker = new Worker(logger);
-            await worker.StartAsync(CancellationToken.None);
-            await Task.Delay(1500);
-            await worker.StopAsync(CancellationToken.None);
+            // SolmeRo runs in the same host, on the sample machine, with nothing listening at the endpoint.
+            Environment.SetEnvironmentVariable("WMI_DATA", Path.Combine(AppContext.BaseDirectory, "sample-machine.json"));
+            var closed = Receiver.Start(out var url);
+            closed.Stop();
+            Environment.SetEnvironmentVariable("INVENTORY_API_URL", url);
 
-            Assert.True(logger.Collector.Count >= 2, $"heartbeats: {logger.Collector.Count}");
-            Assert.All(logger.Collector.GetSnapshot(), record => Assert.StartsWith("Worker running at:", record.Message));
+            using var host = Program.CreateHostBuilder(Array.Empty<string>())
+                .ConfigureLogging(logging => logging.AddFakeLogging()).Build();
+            await host.StartAsync();
+            await Task.Delay(1500);
+            await host.StopAsync();
+
+            var heartbeats = host.Services.GetFakeLogCollector().GetSnapshot()
+                .Count(record => record.Category == "SolveVex.Worker" && record.Message.StartsWith("Worker running at:"));
+            Assert.True(heartbeats >= 2, $"heartbeats: {heartbeats}");
         }
     }
 }
