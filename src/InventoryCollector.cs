@@ -256,18 +256,18 @@ namespace SolveVex
                     switch (Convert.ToInt32(capability))
                     {
                         // Only four codes are named; every other code yields "Unknown", so the
-                        // result may repeat "Unknown", e.g. codes [4,2,3] give "Copies, Unknown,
+                        // result may repeat "Unknown", e.g. codes [4,6,7] give "Copies, Unknown,
                         // Unknown".
                         case 4:  // Copies (cópias)
                             resources.Add("Copies");
                             break;
-                        case 6:  // Color
+                        case 2:  // Color
                             resources.Add("Color");
                             break;
-                        case 7:  // Duplex
+                        case 3:  // Duplex
                             resources.Add("Duplex");
                             break;
-                        case 10: // Collate
+                        case 5:  // Collate
                             resources.Add("Collate");
                             break;
                         default:
