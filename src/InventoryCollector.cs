@@ -561,9 +561,8 @@ namespace SolveVex
                 // IP addresses
                 foreach (var ip in ipProperties.UnicastAddresses)
                 {
-                    var subnetMask = ip.IPv4Mask; // subnet mask
                     adapterData.IPAddresses.Add(ip.Address.ToString());
-                    adapterData.SubnetMasks.Add(subnetMask.ToString());
+                    adapterData.SubnetMasks.Add(ip.IPv4Mask.ToString()); // subnet mask
                 }
 
                 // IP gateways
@@ -607,8 +606,7 @@ namespace SolveVex
 
                     using (var searcher = new ManagementObjectSearcher(query))
                     {
-                        var results = searcher.Get();
-                        foreach (ManagementObject device in results)
+                        foreach (ManagementObject device in searcher.Get())
                         {
                             var deviceId = device["DeviceID"]?.ToString() ?? "";
                             var name = device["Name"]?.ToString() ?? "";
